@@ -82,7 +82,10 @@ namespace com.intermec.SmartSystem
 			Assert.Equal("1 198.51.100.200", TrapRow(ap1, 1));
 			Assert.Equal("1 " + console, TrapRow(ap1, 2));
 			Assert.Equal("Easy ADC Console", Snmp(ap1, trapTable + ".5.2"));
+			Assert.Equal("1 198.51.100.201", TrapRow(ap1, 3));
+			// Re-enabled, not written anew: the row keeps the name that an older console gave it.
 			Assert.Equal("1 " + console, TrapRow(ap2, 1));
+			Assert.Equal("EasyADC", Snmp(ap2, trapTable + ".5.1"));
 		}
 
 		[Fact]

@@ -48,7 +48,7 @@ namespace uk.co.westhawk.snmp.stack
 		}
 
 		/// <summary>
-		/// The community sent with each request.
+		/// The community sent with each request; none sends an empty one.
 		/// </summary>
 		public string Community { get; set; }
 

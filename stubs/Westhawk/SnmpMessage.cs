@@ -12,13 +12,12 @@ namespace uk.co.westhawk.snmp.stack
 	/// </summary>
 	internal class SnmpMessage
 	{
-		internal const int GetRequest = 0;
 		internal const int GetNextRequest = 1;
 		internal const int GetResponse = 2;
 		internal const int SetRequest = 3;
 
 		internal string Community;
-		internal int Type;
+		internal int Type;		// the PDU's context tag: 0 GetRequest, or one of the above
 		internal int RequestId;
 		internal int ErrorStatus;
 		internal int ErrorIndex;

@@ -39,6 +39,7 @@ namespace com.intermec.SmartSystem
 		[Fact]
 		public void DiscoverDevicesFindsBothAccessPoints()
 		{
+			// Behind the console's third address: the testbed puts two idle ones ahead of it.
 			shim.DiscoverDevices();
 
 			Assert.Equal(Environment.GetEnvironmentVariable("WA2X_AP1_MAC"), Mac(Added(ap1)));

@@ -93,6 +93,7 @@ namespace com.intermec.SmartSystem
 
 					listenEndPoint.Address = IPAddress.Broadcast;
 
+					count = 0;
 					while (count++ < 2)
 					{
 						DateTime currentTime = DateTime.Now;

@@ -121,10 +121,10 @@ namespace com.intermec.SmartSystem
 										|| (responseBytes[4] == (byte)DiscoveryOption.Adv_No_Dhcp_Have_Ip))
 									{
 										string responseIp = string.Format("{0}.{1}.{2}.{3}",
-											responseBytes[12],
-											responseBytes[13],
-											responseBytes[14],
-											responseBytes[15]);
+											responseBytes[IPAddressOffset],
+											responseBytes[IPAddressOffset + 1],
+											responseBytes[IPAddressOffset + 2],
+											responseBytes[IPAddressOffset + 3]);
 
 										byte[] MacAddress = new byte[6];
 										System.Buffer.BlockCopy(responseBytes, MacAddressOffset, MacAddress, 

@@ -92,7 +92,7 @@ namespace com.intermec.SmartSystem
             {
                 while (!bStop)
                 {
-                    string oidName = START_OBJID + ".1";
+                    string oidName = START_OBJID + "." + COL_IPADDR;
                     //If there's a dynamic index (from Get Request, so we can look at each entry)
                     if (sortingIndex.Length > 0)
                     {
@@ -106,7 +106,7 @@ namespace com.intermec.SmartSystem
                         try
                         {
                             pdu = new BlockPdu(context);
-                            pdu.PduType = 2;
+                            pdu.PduType = Pdu.GETNEXT;
                             pdu.RetryIntervals = new int[]{timeout};
                             pdu.addOid(oidName);
                             vbReturn = null;
@@ -139,7 +139,7 @@ namespace com.intermec.SmartSystem
                             sortingIndex = vbReturn.Value.ToString();
 
                             //If we're not out of the branch of the MIB tree we want, search further
-                            if (vbReturn.Oid.ToString().StartsWith(START_OBJID + ".2") == false)
+                            if (vbReturn.Oid.ToString().StartsWith(START_OBJID + "." + COL_STATE) == false)
                             {
                                 varbind[] vbStatus = null;
                                 BlockPdu blockPdu = null;
@@ -152,8 +152,8 @@ namespace com.intermec.SmartSystem
                                         blockPdu = new BlockPdu(context);
                                         blockPdu.PduType = 0;
                                         blockPdu.RetryIntervals = new int[] { timeout };
-                                        blockPdu.addOid(START_OBJID + ".2." + sortingIndex);
-                                        blockPdu.addOid(START_OBJID + ".3." + sortingIndex);
+                                        blockPdu.addOid(START_OBJID + "." + COL_STATE + "." + sortingIndex);
+                                        blockPdu.addOid(START_OBJID + "." + COL_CLIENTID + "." + sortingIndex);
                                         vbStatus = blockPdu.ResponseVariableBindings;
                                         if(blockPdu.ErrorStatus == 0)
                                         {

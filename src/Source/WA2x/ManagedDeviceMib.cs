@@ -45,7 +45,7 @@ namespace com.intermec.SmartSystem
                     pdu.RetryIntervals = retries;
 
                     //'Call' the Get Request
-                    pdu.PduType = 2;
+                    pdu.PduType = Pdu.GETNEXT;
                     pdu.addOid(hardwareModelOid);
                     pdu.addOid(hardwareVersionOid);
                     pdu.addOid(firmwareVersionOid);

@@ -168,7 +168,7 @@ namespace com.intermec.SmartSystem
                     pdu.RetryIntervals = retries;
 
                     //'Call' the Get Request
-                    pdu.PduType = 2;
+                    pdu.PduType = Pdu.GETNEXT;
                     pdu.addOid(slmVersionOid);
                     pdu.addOid(slmUptimePolicyOid);
                     pdu.addOid(oidSysUpTime);
@@ -196,7 +196,7 @@ namespace com.intermec.SmartSystem
 
                     pdu = new BlockPdu(context);
                     pdu.RetryIntervals = retries;
-                    pdu.PduType = 2;
+                    pdu.PduType = Pdu.GETNEXT;
                     pdu.addOid(slmStateChangeTickOid);
                     pdu.addOid("1.3.6.1.4.1.1963.25.1.2.1.1.2");
                     pdu.addOid("1.3.6.1.4.1.1963.25.1.2.1.1.3");

@@ -46,10 +46,10 @@ namespace com.intermec.SmartSystem
 
         public static void RegisterTrap(string ipAddress, string community)
         {
-            string first_trap_entry = FIRST_TRAP_ENTRY + ".1";
-            string tempId1 = FIRST_TRAP_ENTRY + ".1";
-            string statusId = FIRST_TRAP_ENTRY + ".2";
-            string ipAddrId = FIRST_TRAP_ENTRY + ".3";
+            string first_trap_entry = FIRST_TRAP_ENTRY + "." + COL_INDEX;
+            string tempId1 = FIRST_TRAP_ENTRY + "." + COL_INDEX;
+            string statusId = FIRST_TRAP_ENTRY + "." + COL_STATUS;
+            string ipAddrId = FIRST_TRAP_ENTRY + "." + COL_IPADDRESS;
 
 
             bool terminateSearch = false;
@@ -175,7 +175,7 @@ namespace com.intermec.SmartSystem
 						{
 							AsnInteger st = null;
 							st = new AsnInteger((int)Trap.TrapStatus.Enabled);
-							pdu.addOid(FIRST_TRAP_ENTRY + ".2"+id, st);
+							pdu.addOid(FIRST_TRAP_ENTRY + "." + COL_STATUS + id, st);
 							terminateSearch = true;
 							break;
 						}
@@ -206,7 +206,7 @@ namespace com.intermec.SmartSystem
                     // Execute the request
                     if (terminateSearch == true)
                     {
-                        pdu.PduType = (byte)Pdu.SET;
+                        pdu.PduType = Pdu.SET;
                         mvarFound = pdu.ResponseVariableBindings;
                     }
 
@@ -248,32 +248,32 @@ namespace com.intermec.SmartSystem
         {
             //Set the Row as Confirmed
             AsnInteger st1 = new AsnInteger((int)Trap.TrapStatus.Enabled);
-            pdu.addOid(FIRST_TRAP_ENTRY + ".2" + oid, st1);
+            pdu.addOid(FIRST_TRAP_ENTRY + "." + COL_STATUS + oid, st1);
             st1 = null;
             AsnOctets ipAddr = new AsnOctets(IPAddress.Parse(trapAddr));
-            pdu.addOid(FIRST_TRAP_ENTRY + ".3" + oid, ipAddr);
+            pdu.addOid(FIRST_TRAP_ENTRY + "." + COL_IPADDRESS + oid, ipAddr);
             ipAddr = null;
             //trap target community
             ipAddr = new AsnOctets(TRAP_TARGET_COMMUNITY);
-            pdu.addOid(FIRST_TRAP_ENTRY + ".4" + oid, ipAddr);
+            pdu.addOid(FIRST_TRAP_ENTRY + "." + COL_COMMUNITY + oid, ipAddr);
             ipAddr = null;
             //trap target name
             ipAddr = new AsnOctets(TRAP_TARGET_NAME);
-            pdu.addOid(FIRST_TRAP_ENTRY + ".5" + oid, ipAddr);
+            pdu.addOid(FIRST_TRAP_ENTRY + "." + COL_NAME + oid, ipAddr);
             ipAddr = null;
             //trap target port
             st1 = new AsnInteger(TRAP_TARGET_PORT);
-            pdu.addOid(FIRST_TRAP_ENTRY + ".6" + oid, st1);
+            pdu.addOid(FIRST_TRAP_ENTRY + "." + COL_PORT + oid, st1);
             st1 = null;
         }
 
 
         public static void DeRegisterTrap(string ipAddress, string community)
         {
-            string first_trap_entry = FIRST_TRAP_ENTRY + ".1";
-            string tempId1 = FIRST_TRAP_ENTRY + ".1";
-            string statusId = FIRST_TRAP_ENTRY + ".2";
-            string ipAddrId = FIRST_TRAP_ENTRY + ".3";
+            string first_trap_entry = FIRST_TRAP_ENTRY + "." + COL_INDEX;
+            string tempId1 = FIRST_TRAP_ENTRY + "." + COL_INDEX;
+            string statusId = FIRST_TRAP_ENTRY + "." + COL_STATUS;
+            string ipAddrId = FIRST_TRAP_ENTRY + "." + COL_IPADDRESS;
             string statusValue, ipAddressValue;
             RowStatus currStatus = RowStatus.None;
             bool terminateSearch = false;
@@ -361,7 +361,7 @@ namespace com.intermec.SmartSystem
                     AsnInteger st = null;
 					st = new AsnInteger((int)Trap.TrapStatus.Disabled);
 					pdu.addOid(statusId, st);
-					pdu.PduType = (byte)Pdu.SET;
+					pdu.PduType = Pdu.SET;
 					varbind response = pdu.ResponseVariableBinding;
 				}
             }

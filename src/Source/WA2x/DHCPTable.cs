@@ -109,7 +109,6 @@ namespace com.intermec.SmartSystem
                             pdu.PduType = Pdu.GETNEXT;
                             pdu.RetryIntervals = new int[]{timeout};
                             pdu.addOid(oidName);
-                            vbReturn = null;
                             vbReturn = pdu.ResponseVariableBinding;
                             if(pdu.ErrorStatus == 0)
                             {
@@ -133,8 +132,6 @@ namespace com.intermec.SmartSystem
                     {
                         if (vbReturn != null)
                         {
-                            //Reset sortingIndex to stop GET_NEXT_REQUEST
-                            sortingIndex = "";
                             //Save the dynamic index in case we need it for the next GET_NEXT_REQUEST
                             sortingIndex = vbReturn.Value.ToString();
 

@@ -47,7 +47,7 @@ namespace com.intermec.SmartSystem
         public static void RegisterTrap(string ipAddress, string community)
         {
             string first_trap_entry = FIRST_TRAP_ENTRY + "." + COL_INDEX;
-            string tempId1 = FIRST_TRAP_ENTRY + "." + COL_INDEX;
+            string indexId = FIRST_TRAP_ENTRY + "." + COL_INDEX;
             string statusId = FIRST_TRAP_ENTRY + "." + COL_STATUS;
             string ipAddrId = FIRST_TRAP_ENTRY + "." + COL_IPADDRESS;
 
@@ -94,23 +94,22 @@ namespace com.intermec.SmartSystem
                     pdu = new BlockPdu(c);
                     pdu.PduType = Pdu.GETNEXT;
                     pdu.RetryIntervals = new int[]{250, 500, 750, 1000};
-                    pdu.addOid(tempId1);
+                    pdu.addOid(indexId);
                     pdu.addOid(statusId);
                     pdu.addOid(ipAddrId);
 
-                    mvarFound = null;
                     mvarFound = pdu.ResponseVariableBindings;
 
 
                     if (pdu.ErrorStatus == 0 && mvarFound != null)
                     {
                         //If the VariableBindings is not null
-                        tempId1 = mvarFound[0].Oid.ToString();
-                        if (tempId1.StartsWith(first_trap_entry))
+                        indexId = mvarFound[0].Oid.ToString();
+                        if (indexId.StartsWith(first_trap_entry))
                         {
                             TrapEntries trapEntry;
                             trapEntry = new TrapEntries();
-                            trapEntry.Oid = tempId1;
+                            trapEntry.Oid = indexId;
                             trapEntry.TrapIndex = mvarFound[0].Value.ToString();
                             trapEntry.TrapStatus = mvarFound[1].Value.ToString();
                             trapEntry.IPAddress = mvarFound[2].Value.ToString();
@@ -173,8 +172,7 @@ namespace com.intermec.SmartSystem
 						//Check Disable value
 						if (trapEntries[i].Status == RowStatus.FoundDisabled)
 						{
-							AsnInteger st = null;
-							st = new AsnInteger((int)Trap.TrapStatus.Enabled);
+							AsnInteger st = new AsnInteger((int)Trap.TrapStatus.Enabled);
 							pdu.addOid(FIRST_TRAP_ENTRY + "." + COL_STATUS + id, st);
 							terminateSearch = true;
 							break;
@@ -198,7 +196,7 @@ namespace com.intermec.SmartSystem
 						//This means -> Object active and NonIntermecTrap or IntermecTrap -> Set new 
 						//target
 						string id;
-                        id = id = trapEntries[trapEntries.GetUpperBound(0)].Oid.Replace(first_trap_entry,"");
+                        id = trapEntries[trapEntries.GetUpperBound(0)].Oid.Replace(first_trap_entry,"");
                         SetPdu(id, ref pdu, trapAddr);
 
                         terminateSearch = true;
@@ -249,29 +247,24 @@ namespace com.intermec.SmartSystem
             //Set the Row as Confirmed
             AsnInteger st1 = new AsnInteger((int)Trap.TrapStatus.Enabled);
             pdu.addOid(FIRST_TRAP_ENTRY + "." + COL_STATUS + oid, st1);
-            st1 = null;
             AsnOctets ipAddr = new AsnOctets(IPAddress.Parse(trapAddr));
             pdu.addOid(FIRST_TRAP_ENTRY + "." + COL_IPADDRESS + oid, ipAddr);
-            ipAddr = null;
             //trap target community
             ipAddr = new AsnOctets(TRAP_TARGET_COMMUNITY);
             pdu.addOid(FIRST_TRAP_ENTRY + "." + COL_COMMUNITY + oid, ipAddr);
-            ipAddr = null;
             //trap target name
             ipAddr = new AsnOctets(TRAP_TARGET_NAME);
             pdu.addOid(FIRST_TRAP_ENTRY + "." + COL_NAME + oid, ipAddr);
-            ipAddr = null;
             //trap target port
             st1 = new AsnInteger(TRAP_TARGET_PORT);
             pdu.addOid(FIRST_TRAP_ENTRY + "." + COL_PORT + oid, st1);
-            st1 = null;
         }
 
 
         public static void DeRegisterTrap(string ipAddress, string community)
         {
             string first_trap_entry = FIRST_TRAP_ENTRY + "." + COL_INDEX;
-            string tempId1 = FIRST_TRAP_ENTRY + "." + COL_INDEX;
+            string indexId = FIRST_TRAP_ENTRY + "." + COL_INDEX;
             string statusId = FIRST_TRAP_ENTRY + "." + COL_STATUS;
             string ipAddrId = FIRST_TRAP_ENTRY + "." + COL_IPADDRESS;
             string statusValue, ipAddressValue;
@@ -313,17 +306,16 @@ namespace com.intermec.SmartSystem
                     pdu.PduType = Pdu.GETNEXT;
                     pdu.RetryIntervals = new int[] { 250, 500, 750, 1000 };
 
-                    pdu.addOid(tempId1);
+                    pdu.addOid(indexId);
                     pdu.addOid(statusId);
                     pdu.addOid(ipAddrId);
-                    mvarFound = null;
 
                     mvarFound = pdu.ResponseVariableBindings;
 
                     if (pdu.ErrorStatus == 0 && mvarFound != null)
                     {
-                        tempId1 = mvarFound[0].Oid.ToString();
-                        if (tempId1.StartsWith(first_trap_entry))
+                        indexId = mvarFound[0].Oid.ToString();
+                        if (indexId.StartsWith(first_trap_entry))
                         {
                             statusValue = mvarFound[1].Value.ToString();
                             ipAddressValue = mvarFound[2].Value.ToString();
@@ -358,8 +350,7 @@ namespace com.intermec.SmartSystem
 					//Pdu to set the Trap as disabled
 					pdu = new BlockPdu(c);
                     pdu.RetryIntervals = new int[] { 250, 500, 750, 1000 };
-                    AsnInteger st = null;
-					st = new AsnInteger((int)Trap.TrapStatus.Disabled);
+                    AsnInteger st = new AsnInteger((int)Trap.TrapStatus.Disabled);
 					pdu.addOid(statusId, st);
 					pdu.PduType = Pdu.SET;
 					varbind response = pdu.ResponseVariableBinding;

@@ -1,4 +1,4 @@
-// The shim's jobs (../shared/JOBS.md), one test each through FenveRia as the host uses it, against
+// One test for each thing the shim does, through FenveRia as the host uses it, against
 // the two access point stand-ins that stubs/testbed starts (their data: stubs/AccessPoint/ap*.txt).
 using System;
 using System.Collections;
